@@ -1,0 +1,18 @@
+using UnityEngine;
+using ModelReplacement;
+
+namespace ValdeVan
+{
+    /// <summary>
+    /// Plain replacement: loads the "SkullKid" model and adds no animation scripts.
+    /// </summary>
+    public class MRSKULLKID : BodyReplacementBase
+    {
+        // this method is used to return the GameObject of the replacement model (which we cache in Assets.cs)
+        // initial models being null will be populated on plugin Awake()
+        protected override GameObject LoadAssetsAndReturnModel()
+        {
+            return Assets.LoadModel("SkullKid");
+        }
+    }
+}
