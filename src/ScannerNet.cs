@@ -95,7 +95,7 @@ namespace ValdeVan
             // The local player's own equip/scan already happened here; applying it again would double everything.
             if (player == null || player == GameNetworkManager.Instance?.localPlayerController) return;
 
-            if (type == msgEquip) ScannerManager.Instance.SetEquipped(player, on, local: false);
+            if (type == msgEquip) ScannerManager.Instance.SetEquipped(player, on, send: false);
             else ScannerManager.Instance.ShowScan(player, end, hit);
 
             // The server re-sends client messages to everyone else, so clients don't relay.

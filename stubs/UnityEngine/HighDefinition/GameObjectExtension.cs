@@ -1,0 +1,15 @@
+// Stand-in for HDRP's GameObject extension that adds a light. It sits in the UnityEngine namespace
+// here, where the plugin's calls to it resolve.
+using UnityEngine.Rendering.HighDefinition;
+
+namespace UnityEngine;
+
+public static class GameObjectExtension
+{
+    public static HDAdditionalLightData AddHDLight(this GameObject gameObject, HDLightTypeAndShape lightTypeAndShape)
+    {
+        var light = gameObject.AddComponent<HDAdditionalLightData>();
+        light.type = lightTypeAndShape;
+        return light;
+    }
+}

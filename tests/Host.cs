@@ -1,0 +1,63 @@
+// Starts the plugin the way the example host does (BepInEx root, lobby, chainloader, first frame),
+// as a fresh start of the game each time, and keeps what it printed.
+using System;
+using System.Collections;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using ModelReplacement;
+using UnityEngine;
+using ValdeVan;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValdeVan.Tests;
+
+internal static class Host
+{
+    public const float Frame = 1f / 60f;
+    private static StringWriter output = new();
+
+    public static string Log => output.ToString();
+
+    public static string NewRoot()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "valdevan-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(root, "plugins"));
+        return root;
+    }
+
+    public static StartOfRound Start(string root = null, int localIndex = 0)
+    {
+        Unity.Netcode.NetworkManager.Singleton?.Shutdown();
+        EngineLoop.Reset();
+        Restart();
+        Paths.SetRoot(root ?? NewRoot());
+        output = new StringWriter();
+        Console.SetOut(output);
+        StartOfRound round = Lobby.Build(4, localIndex);
+        Chainloader.LoadPlugins(typeof(Plugin).Assembly);
+        EngineLoop.Step(Frame);
+        return round;
+    }
+
+    // What a new process starts without: the static state the plugin and the API kept from the
+    // last start (the loaded bundles stay, as they cannot be loaded twice).
+    private static void Restart()
+    {
+        Clear(typeof(ModelReplacementAPI), "suits");
+        foreach (IList list in (IList[])Field(typeof(SpawnSounds), "personal").GetValue(null)) list.Clear();
+        Clear(typeof(SpawnSounds), "playlists");
+        Clear(typeof(SpawnSounds), "lastPick");
+        Clear(typeof(SpawnSounds), "lastSpawn");
+        Array.Fill((string[])Field(typeof(SpawnSounds), "poolSignature").GetValue(null), "");
+        Field(typeof(ScannerNet), "registeredOn").SetValue(null, null);
+        Field(typeof(SoundNet), "registeredOn").SetValue(null, null);
+    }
+
+    private static FieldInfo Field(Type t, string name) => t.GetField(name, BindingFlags.NonPublic | BindingFlags.Static);
+
+    private static void Clear(Type t, string name) => ((IDictionary)Field(t, name).GetValue(null)).Clear();
+}
