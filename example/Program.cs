@@ -154,7 +154,9 @@ void State(PlayerControllerB p)
             if (props.Count == 0) continue;
             Console.WriteLine("  material " + m.name + ": " + string.Join(", ", props));
         }
-    if (body.replacementDeadBody != null) Console.WriteLine("  dead body copy at " + body.replacementDeadBody.transform.position);
+    if (body.replacementDeadBody != null)
+        Console.WriteLine("  dead body copy at " + body.replacementDeadBody.transform.position + ", OnDeath triggered on: "
+            + string.Join(", ", body.replacementDeadBody.GetComponentsInChildren<Animator>(true).Where(x => x.GetBool("OnDeath")).Select(x => x.name)));
 }
 
 // Where the player's scanners are: the world one against the hands holding it (the model's, else

@@ -3,9 +3,11 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using GameNetcodeStuff;
 using ModelReplacement;
 using UnityEngine;
 using ValdeVan;
@@ -33,6 +35,7 @@ internal static class Host
     {
         Unity.Netcode.NetworkManager.Singleton?.Shutdown();
         EngineLoop.Reset();
+        UnityEngine.Random.InitState(7);
         Restart();
         Paths.SetRoot(root ?? NewRoot());
         output = new StringWriter();
@@ -42,6 +45,14 @@ internal static class Host
         EngineLoop.Step(Frame);
         return round;
     }
+
+    public static PlayerControllerB Player(int index) => StartOfRound.Instance.allPlayerScripts[index];
+
+    public static BodyReplacementBase Dress(int index, string suit) => ModelReplacementAPI.SetPlayerSuit(Player(index), suit);
+
+    public static Transform Bone(GameObject model, string name) => model.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
+
+    public static void Run(float seconds) => EngineLoop.Run(seconds, Frame);
 
     // What a new process starts without: the static state the plugin and the API kept from the
     // last start (the loaded bundles stay, as they cannot be loaded twice).
