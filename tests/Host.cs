@@ -33,6 +33,7 @@ internal static class Host
 
     public static StartOfRound Start(string root = null, int localIndex = 0)
     {
+        Peer.CloseAll();
         Unity.Netcode.NetworkManager.Singleton?.Shutdown();
         EngineLoop.Reset();
         UnityEngine.Random.InitState(7);
@@ -53,6 +54,16 @@ internal static class Host
     public static Transform Bone(GameObject model, string name) => model.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
     public static void Run(float seconds) => EngineLoop.Run(seconds, Frame);
+
+    // Frames in real time too, long enough for messages to cross loopback and back.
+    public static void Exchange()
+    {
+        for (int i = 0; i < 25; i++)
+        {
+            EngineLoop.Step(Frame);
+            System.Threading.Thread.Sleep(10);
+        }
+    }
 
     // What a new process starts without: the static state the plugin and the API kept from the
     // last start (the loaded bundles stay, as they cannot be loaded twice).
