@@ -36,21 +36,14 @@ public class BepInDependency : Attribute
         SoftDependency = 2,
     }
 
+    // Nothing checks dependencies here: the host provides them all.
     public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
     {
-        this.DependencyGUID = DependencyGUID;
-        this.Flags = Flags;
     }
-
-    public string DependencyGUID { get; }
-
-    public DependencyFlags Flags { get; }
 }
 
 public class PluginInfo
 {
-    public BepInPlugin Metadata { get; internal set; }
-
     // The plugin's dll.
     public string Location { get; internal set; }
 }
@@ -71,7 +64,7 @@ public abstract class BaseUnityPlugin : MonoBehaviour
     protected BaseUnityPlugin()
     {
         BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>() ?? throw new InvalidOperationException(GetType() + " has no BepInPlugin attribute");
-        Info = new PluginInfo { Metadata = meta, Location = GetType().Assembly.Location };
+        Info = new PluginInfo { Location = GetType().Assembly.Location };
         Logger = new ManualLogSource(meta.Name);
         Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
     }

@@ -67,7 +67,6 @@ public class GrabbableObject : MonoBehaviour
 
 public class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
 }
 
 public class OccludeAudio : MonoBehaviour

@@ -37,7 +37,6 @@ public class PlayerControllerB : MonoBehaviour
         var body = new GameObject(playerUsername + " ragdoll");
         body.transform.SetPositionAndRotation(transform.position, transform.rotation);
         deadBody = body.AddComponent<DeadBodyInfo>();
-        deadBody.playerScript = this;
     }
 
     public void GrabObject(GrabbableObject item)

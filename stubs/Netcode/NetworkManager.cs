@@ -5,55 +5,49 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 
 namespace Unity.Netcode;
 
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery
+{
+    Unreliable,
+    UnreliableSequenced,
+    Reliable,
+    ReliableSequenced,
+    ReliableFragmentedSequenced,
+}
 
 public class NetworkManager
 {
     public const ulong ServerClientId = 0;
+    private static readonly List<NetworkManager> started = new();
 
-    // Wire format: every frame is [int32 LE body length][body]; the body starts with a kind byte.
-    //   hello:   [KindHello][uint64 LE client id]                     host -> client, once, on accept
-    //   message: [KindMessage][int32 LE name length][UTF-8 name][payload bytes]
-    const byte KindHello = 1;
-    const byte KindMessage = 2;
-    const int MaxFrame = 64 * 1024 * 1024;
-    const int ConnectTimeoutMs = 5000;
+    private Session session;
 
-    static readonly object startedLock = new object();
-    static readonly List<NetworkManager> started = new List<NetworkManager>();
-    static NetworkManager singleton;
+    // Host only: the connected clients in order of connection.
+    private readonly Dictionary<ulong, Conn> clients = new();
+    private readonly List<ulong> clientOrder = new();
 
-    public static NetworkManager Singleton { get { lock (startedLock) return singleton; } }
-
-    Session session;
-    ulong localClientId;
-    // Host only, touched only on the pumping thread: client ids in connection order, and their sockets.
-    readonly List<ulong> clientOrder = new List<ulong>();
-    readonly Dictionary<ulong, Conn> clients = new Dictionary<ulong, Conn>();
+    public static NetworkManager Singleton { get; private set; }
 
     public bool IsListening => session != null;
-    public bool IsServer => session != null && session.IsHost;
-    public bool IsHost => session != null && session.IsHost;
-    public bool IsClient => session != null;
-    public ulong LocalClientId => session != null ? localClientId : 0;
+
+    public bool IsServer => session != null && session.host;
+
+    public ulong LocalClientId { get; private set; }
 
     public IReadOnlyList<ulong> ConnectedClientsIds
     {
         get
         {
             if (!IsServer) throw new InvalidOperationException("ConnectedClientsIds should only be accessed on the server.");
-            var ids = new List<ulong>(clientOrder.Count + 1) { ServerClientId };
+            var ids = new List<ulong> { ServerClientId };
             ids.AddRange(clientOrder);
-            return ids.AsReadOnly();
+            return ids;
         }
     }
 
@@ -61,388 +55,245 @@ public class NetworkManager
 
     public bool StartHost(int port)
     {
-        if (session != null) return false;
-        TcpListener listener;
+        var listener = new TcpListener(IPAddress.Loopback, port);
         try
         {
-            listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
         }
-        catch (Exception) { return false; }
-
-        var s = new Session(isHost: true) { Listener = listener };
-        localClientId = ServerClientId;
-        Begin(s);
-        var t = new Thread(() => AcceptLoop(s)) { IsBackground = true, Name = "Netcode accept :" + port };
-        t.Start();
+        catch (SocketException)
+        {
+            return false;
+        }
+        var s = new Session { host = true, listener = listener };
+        Begin(s, ServerClientId);
+        Background(() =>
+        {
+            // Ids 1, 2, ... in order of connection; the id is the first thing a client reads.
+            for (ulong next = 1; !s.closed; next++)
+            {
+                var conn = new Conn(listener.AcceptTcpClient(), next);
+                s.conns.Add(conn);
+                conn.writer.Write(next);
+                s.inbox.Enqueue(new Event { kind = EventKind.Connected, from = next, conn = conn });
+                Background(() => Read(s, conn));
+            }
+        });
         return true;
     }
 
     public bool StartClient(int port)
     {
-        if (session != null) return false;
-        var sw = Stopwatch.StartNew();
-        TcpClient tcp = null;
         try
         {
-            tcp = new TcpClient(AddressFamily.InterNetwork) { NoDelay = true };
-            var connect = tcp.ConnectAsync(IPAddress.Loopback, port);
-            if (!connect.Wait(ConnectTimeoutMs)) throw new TimeoutException();
-            var stream = tcp.GetStream();
-            int left = ConnectTimeoutMs - (int)sw.ElapsedMilliseconds;
-            if (left <= 0) throw new TimeoutException();
-            stream.ReadTimeout = left;
-            byte[] hello = ReadFrame(stream);
-            if (hello == null || hello.Length != 9 || hello[0] != KindHello) throw new IOException("bad hello");
-            ulong id = 0;
-            for (int i = 0; i < 8; i++) id |= (ulong)hello[1 + i] << (8 * i);
-            stream.ReadTimeout = Timeout.Infinite;
-
-            var s = new Session(isHost: false);
+            var tcp = new TcpClient(AddressFamily.InterNetwork);
+            if (!tcp.ConnectAsync(IPAddress.Loopback, port).Wait(5000)) return false;
             var conn = new Conn(tcp, ServerClientId);
-            s.Track(conn);
-            s.HostConn = conn;
-            localClientId = id;
-            Begin(s);
-            var t = new Thread(() => ReadLoop(s, conn)) { IsBackground = true, Name = "Netcode client " + id };
-            t.Start();
+            tcp.GetStream().ReadTimeout = 5000;
+            ulong id = conn.reader.ReadUInt64();
+            tcp.GetStream().ReadTimeout = Timeout.Infinite;
+            var s = new Session { toHost = conn };
+            s.conns.Add(conn);
+            Begin(s, id);
+            Background(() => Read(s, conn));
             return true;
         }
-        catch (Exception)
+        catch (Exception e) when (e is IOException || e is SocketException || e is AggregateException)
         {
-            try { tcp?.Close(); } catch (Exception) { }
             return false;
         }
     }
 
     public void Shutdown()
     {
-        var s = session;
-        if (s == null) return;
+        if (session == null) return;
+        session.closed = true;
+        session.listener?.Stop();
+        foreach (Conn c in session.conns) c.tcp.Close();
         session = null;
         CustomMessagingManager = null;
-        localClientId = 0;
-        clientOrder.Clear();
         clients.Clear();
-        s.Close();
-        lock (startedLock)
+        clientOrder.Clear();
+        lock (started)
         {
             started.Remove(this);
-            if (singleton == this) singleton = null;
+            if (Singleton == this) Singleton = null;
         }
     }
 
     internal static void PumpAll()
     {
-        NetworkManager[] snapshot;
-        lock (startedLock) snapshot = started.ToArray();
-        foreach (var nm in snapshot) nm.Pump();
+        NetworkManager[] all;
+        lock (started) all = started.ToArray();
+        foreach (NetworkManager nm in all) nm.Pump();
     }
 
-    void Begin(Session s)
+    private void Begin(Session s, ulong localId)
     {
         session = s;
+        LocalClientId = localId;
         CustomMessagingManager = new CustomMessagingManager(this, s);
-        lock (startedLock)
+        lock (started)
         {
             started.Add(this);
-            if (singleton == null) singleton = this;
+            Singleton ??= this;
         }
     }
 
-    // Applies what arrived since the last pump; events enqueued while pumping wait for the next one.
-    void Pump()
+    // Applies what arrived before this pump; what arrives meanwhile waits for the next one.
+    private void Pump()
     {
-        var s = session;
-        if (s == null) return;
-        int count = s.Inbox.Count;
-        for (int i = 0; i < count && session == s; i++)
+        Session s = session;
+        for (int n = s?.inbox.Count ?? 0; n > 0 && session == s && s.inbox.TryDequeue(out Event e); n--)
         {
-            if (!s.Inbox.TryDequeue(out var ev)) break;
-            switch (ev.Kind)
+            switch (e.kind)
             {
                 case EventKind.Connected:
-                    clientOrder.Add(ev.ClientId);
-                    clients[ev.ClientId] = ev.Conn;
-                    Console.WriteLine("[Netcode] client " + ev.ClientId + " connected");
+                    clients[e.from] = e.conn;
+                    clientOrder.Add(e.from);
+                    Console.WriteLine("[Netcode] client " + e.from + " connected");
+                    break;
+                case EventKind.Disconnected when s.host:
+                    clients.Remove(e.from);
+                    clientOrder.Remove(e.from);
+                    Console.WriteLine("[Netcode] client " + e.from + " disconnected");
                     break;
                 case EventKind.Disconnected:
-                    if (clients.Remove(ev.ClientId))
-                    {
-                        clientOrder.Remove(ev.ClientId);
-                        Console.WriteLine("[Netcode] client " + ev.ClientId + " disconnected");
-                    }
-                    break;
-                case EventKind.HostLost:
                     Console.WriteLine("[Netcode] disconnected from host");
                     Shutdown();
                     break;
-                case EventKind.Message:
-                    // A client's messages only count once the host has applied its connection.
-                    if (s.IsHost && ev.ClientId != ServerClientId && !clients.ContainsKey(ev.ClientId)) break;
-                    CustomMessagingManager.Dispatch(ev.Name, ev.ClientId, ev.Payload);
+                default:
+                    CustomMessagingManager.Dispatch(e.name, e.from, e.payload);
                     break;
             }
         }
     }
 
-    // Called by CustomMessagingManager; the payload is already a private copy.
-    internal void SendNamed(object fromSession, string name, ulong clientId, byte[] payload)
+    internal void Send(Session from, string name, ulong clientId, byte[] payload)
     {
-        var s = session;
-        if (s == null || s != fromSession) return; // a manager from an earlier session: dropped
-        if (!s.IsHost)
-        {
-            if (clientId != ServerClientId) throw new InvalidOperationException("A client can only send to NetworkManager.ServerClientId.");
-            s.HostConn.Send(MessageFrame(name, payload));
-            return;
-        }
-        if (clientId == ServerClientId)
-        {
-            // The host sending to itself: delivered to its own handler on the next pump.
-            s.Inbox.Enqueue(new Event { Kind = EventKind.Message, ClientId = ServerClientId, Name = name, Payload = payload });
-            return;
-        }
-        if (clients.TryGetValue(clientId, out var conn)) conn.Send(MessageFrame(name, payload));
+        if (session == null || session != from) return;
+        if (!from.host && clientId != ServerClientId) throw new InvalidOperationException("A client can only send to NetworkManager.ServerClientId.");
+        Conn to = from.host ? clients.TryGetValue(clientId, out Conn c) ? c : null : from.toHost;
+        to?.Send(name, payload);
     }
 
-    void AcceptLoop(Session s)
-    {
-        ulong nextId = 1;
-        while (!s.Closed)
-        {
-            TcpClient tcp;
-            try { tcp = s.Listener.AcceptTcpClient(); }
-            catch (Exception) { if (s.Closed) return; Thread.Sleep(10); continue; }
-            tcp.NoDelay = true;
-            var conn = new Conn(tcp, nextId++);
-            if (!s.Track(conn)) { conn.Close(); return; }
-            var hello = new byte[9];
-            hello[0] = KindHello;
-            for (int i = 0; i < 8; i++) hello[1 + i] = (byte)(conn.ClientId >> (8 * i));
-            if (!conn.Send(Frame(hello))) continue;
-            // Enqueued before the reader starts, so the connect is applied before its messages.
-            s.Inbox.Enqueue(new Event { Kind = EventKind.Connected, ClientId = conn.ClientId, Conn = conn });
-            var t = new Thread(() => ReadLoop(s, conn)) { IsBackground = true, Name = "Netcode host <- " + conn.ClientId };
-            t.Start();
-        }
-    }
-
-    void ReadLoop(Session s, Conn conn)
+    private static void Read(Session s, Conn conn)
     {
         try
         {
-            var stream = conn.Stream;
-            while (!s.Closed)
+            while (!s.closed)
             {
-                byte[] body = ReadFrame(stream);
-                if (body == null) break;
-                if (body.Length < 5 || body[0] != KindMessage) break; // protocol error
-                int nameLen = GetInt32(body, 1);
-                if (nameLen < 0 || nameLen > body.Length - 5) break;
-                string name = Encoding.UTF8.GetString(body, 5, nameLen);
-                var payload = new byte[body.Length - 5 - nameLen];
-                Buffer.BlockCopy(body, 5 + nameLen, payload, 0, payload.Length);
-                s.Inbox.Enqueue(new Event { Kind = EventKind.Message, ClientId = conn.ClientId, Name = name, Payload = payload });
+                string name = conn.reader.ReadString();
+                byte[] payload = conn.reader.ReadBytes(conn.reader.ReadInt32());
+                s.inbox.Enqueue(new Event { kind = EventKind.Message, from = conn.id, name = name, payload = payload });
             }
         }
-        catch (Exception) { }
-        conn.Close();
-        if (s.Closed) return;
-        if (s.IsHost) s.Inbox.Enqueue(new Event { Kind = EventKind.Disconnected, ClientId = conn.ClientId });
-        else s.Inbox.Enqueue(new Event { Kind = EventKind.HostLost });
-    }
-
-    static byte[] MessageFrame(string name, byte[] payload)
-    {
-        byte[] nameBytes = Encoding.UTF8.GetBytes(name);
-        var body = new byte[5 + nameBytes.Length + payload.Length];
-        body[0] = KindMessage;
-        PutInt32(body, 1, nameBytes.Length);
-        Buffer.BlockCopy(nameBytes, 0, body, 5, nameBytes.Length);
-        Buffer.BlockCopy(payload, 0, body, 5 + nameBytes.Length, payload.Length);
-        return Frame(body);
-    }
-
-    static byte[] Frame(byte[] body)
-    {
-        var frame = new byte[4 + body.Length];
-        PutInt32(frame, 0, body.Length);
-        Buffer.BlockCopy(body, 0, frame, 4, body.Length);
-        return frame;
-    }
-
-    // Returns the next frame's body, or null on a clean end of stream.
-    static byte[] ReadFrame(Stream stream)
-    {
-        var header = new byte[4];
-        if (!ReadExactly(stream, header, 4, allowCleanEof: true)) return null;
-        int len = GetInt32(header, 0);
-        if (len < 0 || len > MaxFrame) throw new IOException("bad frame length");
-        var body = new byte[len];
-        ReadExactly(stream, body, len, allowCleanEof: false);
-        return body;
-    }
-
-    static bool ReadExactly(Stream stream, byte[] buf, int count, bool allowCleanEof)
-    {
-        int got = 0;
-        while (got < count)
+        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
         {
-            int n = stream.Read(buf, got, count - got);
-            if (n <= 0)
-            {
-                if (got == 0 && allowCleanEof) return false;
-                throw new EndOfStreamException();
-            }
-            got += n;
         }
-        return true;
+        if (!s.closed) s.inbox.Enqueue(new Event { kind = EventKind.Disconnected, from = conn.id });
     }
 
-    static void PutInt32(byte[] b, int at, int v)
+    private static void Background(Action run) => new Thread(() =>
     {
-        b[at] = (byte)v;
-        b[at + 1] = (byte)(v >> 8);
-        b[at + 2] = (byte)(v >> 16);
-        b[at + 3] = (byte)(v >> 24);
-    }
-
-    static int GetInt32(byte[] b, int at)
-        => b[at] | (b[at + 1] << 8) | (b[at + 2] << 16) | (b[at + 3] << 24);
-
-    enum EventKind { Connected, Disconnected, Message, HostLost }
-
-    sealed class Event
-    {
-        public EventKind Kind;
-        public ulong ClientId;
-        public Conn Conn;
-        public string Name;
-        public byte[] Payload;
-    }
-
-    // One socket; writes are serialized with a lock.
-    sealed class Conn
-    {
-        readonly TcpClient tcp;
-        readonly object writeLock = new object();
-        public readonly ulong ClientId;
-        public readonly NetworkStream Stream;
-
-        public Conn(TcpClient tcp, ulong clientId)
+        try
         {
+            run();
+        }
+        catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
+        {
+        }
+    }) { IsBackground = true }.Start();
+
+    internal enum EventKind
+    {
+        Connected,
+        Disconnected,
+        Message,
+    }
+
+    internal sealed class Event
+    {
+        public EventKind kind;
+        public ulong from;
+        public Conn conn;
+        public string name;
+        public byte[] payload;
+    }
+
+    // One socket; the other end's client id (0 for the host), writes one message at a time.
+    internal sealed class Conn
+    {
+        public readonly TcpClient tcp;
+        public readonly ulong id;
+        public readonly BinaryReader reader;
+        public readonly BinaryWriter writer;
+
+        public Conn(TcpClient tcp, ulong id)
+        {
+            tcp.NoDelay = true;
             this.tcp = tcp;
-            ClientId = clientId;
-            Stream = tcp.GetStream();
+            this.id = id;
+            reader = new BinaryReader(tcp.GetStream());
+            writer = new BinaryWriter(tcp.GetStream());
         }
 
-        public bool Send(byte[] frame)
+        public void Send(string name, byte[] payload)
         {
             try
             {
-                lock (writeLock) Stream.Write(frame, 0, frame.Length);
-                return true;
+                lock (writer)
+                {
+                    writer.Write(name);
+                    writer.Write(payload.Length);
+                    writer.Write(payload);
+                }
             }
-            catch (Exception)
+            catch (IOException)
             {
-                Close(); // the reader thread then reports the loss
-                return false;
+                // The reader sees the connection go and reports it.
             }
-        }
-
-        public void Close()
-        {
-            try { tcp.Client.Shutdown(SocketShutdown.Both); } catch (Exception) { }
-            try { tcp.Close(); } catch (Exception) { }
         }
     }
 
-    // Everything belonging to one start; threads of an earlier start only ever touch their own.
-    sealed class Session
+    // Everything of one start, so that threads of an earlier start touch only their own.
+    internal sealed class Session
     {
-        public readonly bool IsHost;
-        public readonly ConcurrentQueue<Event> Inbox = new ConcurrentQueue<Event>();
-        public TcpListener Listener;
-        public Conn HostConn;
-        readonly List<Conn> conns = new List<Conn>();
-        volatile bool closed;
-
-        public Session(bool isHost) { IsHost = isHost; }
-
-        public bool Closed => closed;
-
-        public bool Track(Conn conn)
-        {
-            lock (conns)
-            {
-                if (closed) return false;
-                conns.Add(conn);
-                return true;
-            }
-        }
-
-        public void Close()
-        {
-            Conn[] all;
-            lock (conns)
-            {
-                closed = true;
-                all = conns.ToArray();
-                conns.Clear();
-            }
-            try { Listener?.Stop(); } catch (Exception) { }
-            foreach (var c in all) c.Close();
-        }
+        public bool host;
+        public volatile bool closed;
+        public TcpListener listener;
+        public Conn toHost;
+        public readonly List<Conn> conns = new();
+        public readonly ConcurrentQueue<Event> inbox = new();
     }
 }
 
 public class CustomMessagingManager
 {
-    public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+    private readonly NetworkManager manager;
+    private readonly NetworkManager.Session session;
+    private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new();
 
-    readonly NetworkManager networkManager;
-    readonly object session;
-    readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
-
-    internal CustomMessagingManager(NetworkManager networkManager, object session)
+    internal CustomMessagingManager(NetworkManager manager, NetworkManager.Session session)
     {
-        this.networkManager = networkManager;
+        this.manager = manager;
         this.session = session;
     }
 
-    public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
+    public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+    public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
+
+    public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        => manager.Send(session, messageName, clientId, messageStream.ToArray());
+
+    public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
     {
-        if (name == null) throw new ArgumentNullException(nameof(name));
-        if (callback == null) throw new ArgumentNullException(nameof(callback));
-        handlers[name] = callback;
+        foreach (ulong id in clientIds) manager.Send(session, messageName, id, messageStream.ToArray());
     }
 
-    public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+    // A message whose name has no handler is dropped.
+    internal void Dispatch(string name, ulong sender, byte[] payload)
     {
-        if (messageName == null) throw new ArgumentNullException(nameof(messageName));
-        byte[] payload = messageStream.ToArray();
-        networkManager.SendNamed(session, messageName, clientId, payload);
-    }
-
-    public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
-    {
-        if (messageName == null) throw new ArgumentNullException(nameof(messageName));
-        if (clientIds == null) throw new ArgumentNullException(nameof(clientIds));
-        byte[] payload = messageStream.ToArray();
-        for (int i = 0; i < clientIds.Count; i++)
-            networkManager.SendNamed(session, messageName, clientIds[i], payload);
-    }
-
-    // Runs the handler for name, if any, on the pumping thread; the reader is valid only during the call.
-    internal void Dispatch(string name, ulong senderClientId, byte[] payload)
-    {
-        if (!handlers.TryGetValue(name, out var handler)) return;
-        var reader = new FastBufferReader(payload);
-        try { handler(senderClientId, reader); }
-        catch (Exception e) { Console.Error.WriteLine("[Netcode] exception in handler for '" + name + "': " + e); }
-        finally { reader.Dispose(); }
+        if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler)) handler(sender, new FastBufferReader(payload));
     }
 }

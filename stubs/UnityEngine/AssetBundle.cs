@@ -75,7 +75,6 @@ public sealed class AssetBundle : Object
         switch (a[0])
         {
             case "at": go.transform.localPosition = V(1); break;
-            case "rot": go.transform.localEulerAngles = V(1); break;
             case "layer": go.layer = int.Parse(a[1]); break;
             case "animator": go.AddComponent<Animator>().human = a.Length > 1 && a[1] == "human"; break;
             case "bone":

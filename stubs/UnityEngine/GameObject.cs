@@ -41,8 +41,6 @@ public sealed class GameObject : Object
 
     public Transform transform => (Transform)components[0];
 
-    public GameObject gameObject => this;
-
     public int layer { get; set; }
 
     public bool activeSelf => active;

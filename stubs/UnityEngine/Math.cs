@@ -41,11 +41,8 @@ public struct Vector3
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 up => new(0f, 1f, 0f);
-    public static Vector3 down => new(0f, -1f, 0f);
     public static Vector3 right => new(1f, 0f, 0f);
-    public static Vector3 left => new(-1f, 0f, 0f);
     public static Vector3 forward => new(0f, 0f, 1f);
-    public static Vector3 back => new(0f, 0f, -1f);
 
     public float sqrMagnitude => x * x + y * y + z * z;
 
@@ -129,31 +126,6 @@ public struct Quaternion
 
     // Unity's order: about z first, then x, then y.
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            float m12 = 2f * (y * z - w * x), m02 = 2f * (x * z + w * y), m22 = 1f - 2f * (x * x + y * y);
-            float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m00 = 1f - 2f * (y * y + z * z);
-            float ex = (float)Math.Asin(Mathf.Clamp(-m12, -1f, 1f)), ey, ez;
-            if (Math.Abs(m12) < 0.9999f)
-            {
-                ey = (float)Math.Atan2(m02, m22);
-                ez = (float)Math.Atan2(m10, m11);
-            }
-            else
-            {
-                ey = (float)Math.Atan2(-2f * (x * z - w * y), m00);
-                ez = 0f;
-            }
-            return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-        }
-    }
-
-    private static float Wrap(float a) => a < 0f ? a + 360f : a;
 
     public static Quaternion Inverse(Quaternion q)
     {
@@ -310,8 +282,6 @@ public struct Color
     }
 
     public static Color white => new(1f, 1f, 1f, 1f);
-
-    public static Color black => new(0f, 0f, 0f, 1f);
 
     public Color linear => new(Mathf.GammaToLinearSpace(r), Mathf.GammaToLinearSpace(g), Mathf.GammaToLinearSpace(b), a);
 

@@ -160,7 +160,6 @@ public class Object
 // Asset-like objects that live outside any scene (enemy types, jiggle settings).
 public class ScriptableObject : Object
 {
-    public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
 }
 
 [AttributeUsage(AttributeTargets.Class)]

@@ -29,8 +29,6 @@ public abstract class Collider : Component
 {
     public bool enabled { get; set; } = true;
 
-    public bool isTrigger { get; set; }
-
     public Vector3 center { get; set; }
 
     // Distance along the ray (origin outside the collider) and the surface normal there.
@@ -85,7 +83,7 @@ public class BoxCollider : Collider
         distance = near;
         normal = Vector3.zero;
         if (near > far || near < 0f) return false;
-        normal = transform.TransformDirection(new Vector3(axis == 0 ? sign : 0f, axis == 1 ? sign : 0f, axis == 2 ? sign : 0f)).normalized;
+        normal = transform.rotation * (new Vector3(axis == 0 ? sign : 0f, axis == 1 ? sign : 0f, axis == 2 ? sign : 0f)).normalized;
         return true;
     }
 }
@@ -127,7 +125,7 @@ public static class Physics
             if (!g.activeInHierarchy || (layerMask & (1 << g.layer)) == 0) continue;
             foreach (Component c in g.components)
             {
-                if (!(c is Collider col) || !col.enabled || (col.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
+                if (!(c is Collider col) || !col.enabled) continue;
                 if (col.Hit(origin, direction, out float d, out Vector3 n) && d <= maxDistance)
                     hits.Add(new RaycastHit { point = origin + direction * d, normal = n, distance = d, collider = col });
             }

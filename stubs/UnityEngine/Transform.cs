@@ -16,8 +16,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 localScale { get; set; } = Vector3.one;
 
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
 
     public Vector3 position
@@ -31,8 +29,6 @@ public class Transform : Component, IEnumerable
         get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
         set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
     }
-
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
 
     public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
 
@@ -58,8 +54,6 @@ public class Transform : Component, IEnumerable
         p = Quaternion.Inverse(localRotation) * (p - localPosition);
         return new Vector3(p.x / localScale.x, p.y / localScale.y, p.z / localScale.z);
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
 
     public void SetParent(Transform newParent) => SetParent(newParent, true);
 

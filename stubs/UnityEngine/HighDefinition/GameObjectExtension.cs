@@ -7,9 +7,5 @@ namespace UnityEngine;
 public static class GameObjectExtension
 {
     public static HDAdditionalLightData AddHDLight(this GameObject gameObject, HDLightTypeAndShape lightTypeAndShape)
-    {
-        var light = gameObject.AddComponent<HDAdditionalLightData>();
-        light.type = lightTypeAndShape;
-        return light;
-    }
+        => gameObject.AddComponent<HDAdditionalLightData>();
 }

@@ -25,13 +25,9 @@ public enum HDLightTypeAndShape
 
 public class HDAdditionalLightData : MonoBehaviour
 {
-    public HDLightTypeAndShape type { get; internal set; }
-
     public Color color { get; private set; } = Color.white;
 
     public float intensity { get; private set; }
-
-    public LightUnit lightUnit { get; private set; }
 
     public float range { get; private set; } = 10f;
 
@@ -39,11 +35,7 @@ public class HDAdditionalLightData : MonoBehaviour
 
     public void SetColor(Color color) => this.color = color;
 
-    public void SetIntensity(float intensity, LightUnit unit)
-    {
-        this.intensity = intensity;
-        lightUnit = unit;
-    }
+    public void SetIntensity(float intensity, LightUnit unit) => this.intensity = intensity;
 
     public void SetRange(float range) => this.range = range;
 }
