@@ -19,10 +19,11 @@ public class LoadTests
         Assert.Equal(10, Regex.Matches(Host.Log, "-> suit ").Count);
         Assert.EndsWith("[Info:valdevan] valdevan 0.13.2 loaded", Host.Log.TrimEnd());
 
-        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Noelle suits = Noelle V2", "Noelle suits =  Noelle V2, ,Orange suit,"));
+        File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Noelle suits = Noelle V2", "Noelle suits =  Noelle V2, ,Orange suit,").Replace("Loudness = 2", "Loudness = 9"));
         var round = Host.Start(root);
         Assert.Equal(new[] { "Noelle V2", "Orange suit" }, Regex.Matches(Host.Log, "MRNOELLE -> suit \"(.*)\"").Select(m => m.Groups[1].Value));
         Assert.IsType<MRNOELLE>(ModelReplacementAPI.SetPlayerSuit(round.allPlayerScripts[1], "orange SUIT"));
+        Assert.Equal(4f, Plugin.spawnSoundVolume.Value);
         Assert.Contains("Orange suit", File.ReadAllText(cfg));
     }
 
