@@ -59,23 +59,32 @@ namespace ValdeVan
                 w.WriteValueSafe(in end);
                 w.WriteValueSafe(in hit);
 
-                if (nm.IsServer)
-                {
-                    // relay to every client except the host and the one who sent it
-                    var targets = new List<ulong>();
-                    foreach (ulong cid in nm.ConnectedClientsIds)
-                        if (cid != NetworkManager.ServerClientId && cid != exceptSender) targets.Add(cid);
-                    if (targets.Count > 0)
-                        nm.CustomMessagingManager.SendNamedMessage(Channel, targets, w,
-                            NetworkDelivery.ReliableFragmentedSequenced);
-                }
-                else
-                {
-                    nm.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, w,
-                        NetworkDelivery.ReliableFragmentedSequenced);
-                }
+                SendToLobby(nm, Channel, w, exceptSender);
             }
             finally { w.Dispose(); }
+        }
+
+        /// <summary>
+        /// The host sends to every client but itself and exceptSender, a client to the host. SoundNet
+        /// sends its messages this way too.
+        /// </summary>
+        internal static void SendToLobby(NetworkManager nm, string channel, FastBufferWriter w, ulong exceptSender)
+        {
+            if (nm.IsServer)
+            {
+                // relay to every client except the host and the one who sent it
+                var targets = new List<ulong>();
+                foreach (ulong cid in nm.ConnectedClientsIds)
+                    if (cid != NetworkManager.ServerClientId && cid != exceptSender) targets.Add(cid);
+                if (targets.Count > 0)
+                    nm.CustomMessagingManager.SendNamedMessage(channel, targets, w,
+                        NetworkDelivery.ReliableFragmentedSequenced);
+            }
+            else
+            {
+                nm.CustomMessagingManager.SendNamedMessage(channel, NetworkManager.ServerClientId, w,
+                    NetworkDelivery.ReliableFragmentedSequenced);
+            }
         }
 
         static void OnMessage(ulong sender, FastBufferReader r)

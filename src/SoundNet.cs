@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
@@ -50,19 +49,7 @@ public static class SoundNet
             w.WriteValueSafe(in modelIndex);
             w.WriteValueSafe(in clipIndex);
 
-            if (nm.IsServer)
-            {
-                // relay to every client except the host and the one who sent it
-                var targets = new List<ulong>();
-                foreach (ulong cid in nm.ConnectedClientsIds)
-                    if (cid != NetworkManager.ServerClientId && cid != exceptSender) targets.Add(cid);
-                if (targets.Count > 0)
-                    nm.CustomMessagingManager.SendNamedMessage(Channel, targets, w, NetworkDelivery.ReliableSequenced);
-            }
-            else
-            {
-                nm.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
-            }
+            ScannerNet.SendToLobby(nm, Channel, w, exceptSender);
         }
         finally { w.Dispose(); }
     }

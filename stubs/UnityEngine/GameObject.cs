@@ -102,8 +102,7 @@ public sealed class GameObject : Object
     private static void Collect<T>(GameObject go, bool includeInactive, List<T> found)
     {
         if (!includeInactive && !go.activeInHierarchy) return;
-        foreach (Component c in go.components)
-            if (c is T t && !c.destroyed) found.Add(t);
+        found.AddRange(go.GetComponents<T>());
         foreach (Transform child in go.transform) Collect(child.gameObject, includeInactive, found);
     }
 

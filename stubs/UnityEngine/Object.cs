@@ -125,12 +125,12 @@ public class Object
     private static void CopyFields(Component from, Component to, Dictionary<int, Object> map)
     {
         for (Type t = from.GetType(); t != typeof(Component); t = t.BaseType)
+        {
+            bool own = t.Assembly == typeof(Object).Assembly;
             foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-            {
-                bool own = t.Assembly == typeof(Object).Assembly;
                 if (!f.IsNotSerialized && (own || (f.IsPublic && !f.IsInitOnly)))
                     f.SetValue(to, CopyValue(f.GetValue(from), map));
-            }
+        }
     }
 
     private static object CopyValue(object value, Dictionary<int, Object> map)
