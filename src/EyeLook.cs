@@ -34,6 +34,7 @@ public class EyeLook : MonoBehaviour
     public bool rotateEyes = true;
 
     private readonly List<Material> uvMats = new();
+    private readonly List<Material> copies = new();   // made by r.materials, destroyed with this
     private readonly List<Vector2> uvBase = new();
     private readonly List<Transform> eyeBones = new();
     private readonly List<Quaternion> eyeRest = new();
@@ -83,6 +84,7 @@ public class EyeLook : MonoBehaviour
             foreach (var r in GetComponentsInChildren<Renderer>(true))
                 foreach (var mat in r.materials)
                 {
+                    copies.Add(mat);
                     if (mat == null || !mat.name.StartsWith(uvMaterial)) continue;
                     uvMats.Add(mat);
                     uvBase.Add(mat.HasProperty("_BaseColorMap")
@@ -249,6 +251,11 @@ public class EyeLook : MonoBehaviour
             bone.localRotation = Quaternion.Inverse(parentRot)
                                * (eyeDelta * (parentRot * eyeRest[i]));
         }
+    }
+
+    private void OnDestroy()
+    {
+        foreach (var m in copies) if (m != null) Destroy(m);   // the shared originals stay
     }
 
     // One turning bone: the next late update undoes only this bone's own

@@ -530,7 +530,10 @@ namespace ValdeVan
         {
             // This runs in LateUpdate, at execution order 1100, after the animators and after
             // scripts at the default order, so these bone turns override this frame's animation.
-            Animator anim = ModelAnimator(p);
+            // Without ModelReplacement loaded, resolving its types fails in ModelAnimator, and the
+            // vanilla rig is posed instead.
+            Animator anim = null;
+            try { anim = ModelAnimator(p); } catch (Exception) { }
             // The game's holding animation only serves the vanilla rig; with a replacement
             // humanoid animator it is switched off.
             SetGamePose(p, st, anim == null);
@@ -801,7 +804,9 @@ namespace ValdeVan
             return arms;
         }
 
-        // The replacement model's humanoid animator, or null when there is none.
+        // The replacement model's humanoid animator, or null when there is none. Kept out of line,
+        // as ApiViewState is, so a missing ModelReplacement fails at its call, inside the try there.
+        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static Animator ModelAnimator(PlayerControllerB p)
         {
             ModelReplacement.BodyReplacementBase body = p.GetComponent<ModelReplacement.BodyReplacementBase>();
