@@ -34,14 +34,14 @@ namespace ValdeVan
         }
 
         /// <summary>
-        /// Sender id 0 is the host's own id, which the relay skips anyway, so a host send reaches
+        /// The sender passed is the host's own id, which the relay skips anyway, so a host send reaches
         /// every client.
         /// </summary>
         public static void SendEquip(PlayerControllerB p, bool on)
-            => Send(msgEquip, (int)p.playerClientId, on, Vector3.zero, false, exceptSender: 0);
+            => Send(msgEquip, (int)p.playerClientId, on, Vector3.zero, false, exceptSender: NetworkManager.ServerClientId);
 
         public static void SendScan(PlayerControllerB p, Vector3 end, bool hit)
-            => Send(msgScan, (int)p.playerClientId, true, end, hit, exceptSender: 0);
+            => Send(msgScan, (int)p.playerClientId, true, end, hit, exceptSender: NetworkManager.ServerClientId);
 
         static void Send(byte type, int playerIndex, bool on, Vector3 end, bool hit, ulong exceptSender)
         {

@@ -28,11 +28,11 @@ public static class SoundNet
     }
 
     /// <summary>
-    /// Sender id 0 is the host's own id, which the relay skips anyway, so a host send reaches
+    /// The sender passed is the host's own id, which the relay skips anyway, so a host send reaches
     /// every client.
     /// </summary>
     public static void Send(byte kind, PlayerControllerB p, int modelIndex, int clipIndex)
-        => Send(kind, (int)p.playerClientId, modelIndex, clipIndex, exceptSender: 0);
+        => Send(kind, (int)p.playerClientId, modelIndex, clipIndex, exceptSender: NetworkManager.ServerClientId);
 
     static void Send(byte kind, int playerIndex, int modelIndex, int clipIndex, ulong exceptSender)
     {

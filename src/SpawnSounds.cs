@@ -158,8 +158,8 @@ namespace ValdeVan
                     // warning.
                     switch (Path.GetFileName(kindDir).Trim().ToLowerInvariant())
                     {
-                        case "spawn": s += LoadInto(kindDir, clips[0][mi], fileNames[0][mi]); break;
-                        case "death": d += LoadInto(kindDir, clips[1][mi], fileNames[1][mi]); break;
+                        case "spawn": s += LoadInto(kindDir, clips[Spawn][mi], fileNames[Spawn][mi]); break;
+                        case "death": d += LoadInto(kindDir, clips[Death][mi], fileNames[Death][mi]); break;
                     }
                 }
             }
@@ -332,9 +332,9 @@ namespace ValdeVan
         /// spawn sounds" / "My death sounds"): the worn model's sounds normally, or the ticked ones when any are ticked.</summary>
         public static void BindChoices(ConfigFile config)
         {
-            for (byte kind = 0; kind <= 1; kind++)
+            for (byte kind = Spawn; kind <= Death; kind++)
             {
-                string section = kind == 0 ? "My spawn sounds" : "My death sounds";
+                string section = kind == Spawn ? "My spawn sounds" : "My death sounds";
                 for (int mi = 0; mi < modelOrder.Length; mi++)
                 {
                     var names = fileNames[kind][mi];
@@ -345,7 +345,7 @@ namespace ValdeVan
                         // The key is built from model and file name, so a renamed file gets a new
                         // key and its tick doesn't carry over.
                         var e = config.Bind(section, SafeKey(modelOrder[mi] + " - " + names[ci]), false,
-                            "Use " + modelOrder[mi] + "'s " + names[ci] + " as one of YOUR " + (kind == 0 ? "spawn" : "death") + " sounds, whatever model you wear. Tick several to shuffle between them (no repeats). Nothing ticked = the worn model's own sounds. Everyone hears your pick.");
+                            "Use " + modelOrder[mi] + "'s " + names[ci] + " as one of YOUR " + (kind == Spawn ? "spawn" : "death") + " sounds, whatever model you wear. Tick several to shuffle between them (no repeats). Nothing ticked = the worn model's own sounds. Everyone hears your pick.");
                         // Holds indices into clips, so they only name the right sound for the
                         // lists loaded when this ran.
                         personal[kind].Add((mi, ci, e));
@@ -469,13 +469,13 @@ namespace ValdeVan
 
             // pick is a model index, which can differ from mi when it comes from the personal
             // pool.
-            var (pick, ci) = Choose(0, mi);
+            var (pick, ci) = Choose(Spawn, mi);
             if (ci < 0) { Plugin.Log.LogInfo("Model sounds: no spawn sounds for " + model + " (none loaded in sounds/" + model + "/spawn, none ticked)"); return; }
             // The cooldown starts only once a sound is actually found.
             lastSpawn[key] = Time.time;
-            PlayLocal(0, player, pick, ci);
+            PlayLocal(Spawn, player, pick, ci);
             // Only the indices go out; each receiver plays its own clip at those indices.
-            SoundNet.Send(0, player, pick, ci);
+            SoundNet.Send(Spawn, player, pick, ci);
         }
 
         /// <summary>Plays a death sound for the local player and sends the pick to everyone else. Works even with spawn sounds turned off.</summary>
@@ -487,29 +487,29 @@ namespace ValdeVan
             if (mi < 0) { Plugin.Log.LogWarning("Model sounds: unknown model \"" + model + "\""); return; }
 
             Plugin.Log.LogInfo("Model sounds: " + player.playerUsername + " died wearing " + model);
-            var (pick, ci) = Choose(1, mi);
+            var (pick, ci) = Choose(Death, mi);
             if (ci < 0) { Plugin.Log.LogInfo("Model sounds: no death sounds for " + model + " (none loaded in sounds/" + model + "/death, none ticked)"); return; }
-            PlayLocal(1, player, pick, ci);
-            SoundNet.Send(1, player, pick, ci);
+            PlayLocal(Death, player, pick, ci);
+            SoundNet.Send(Death, player, pick, ci);
         }
 
         public static void PlayLocal(byte kind, PlayerControllerB player, int mi, int clipIndex)
         {
             // The indices can come from another player, so out-of-range values are dropped.
-            if (player == null || mi < 0 || mi >= modelOrder.Length || kind > 1) return;
+            if (player == null || mi < 0 || mi >= modelOrder.Length || kind > Death) return;
             // The receiver's own settings decide whether it plays, not the sender's.
-            if (kind == 0 && !Plugin.spawnSounds.Value) return;
-            if (kind == 1 && !Plugin.deathSounds.Value) return;
+            if (kind == Spawn && !Plugin.spawnSounds.Value) return;
+            if (kind == Death && !Plugin.deathSounds.Value) return;
             // A missing clip means this player's sound files differ from the sender's.
             var list = clips[kind][mi];
             if (clipIndex < 0 || clipIndex >= list.Count)
             {
-                Plugin.Log.LogWarning(string.Format("Model sounds: no {0} sound #{1} for {2} here ({3} loaded) - different sound files than the other player?", kind == 0 ? "spawn" : "death", clipIndex, modelOrder[mi], list.Count));
+                Plugin.Log.LogWarning(string.Format("Model sounds: no {0} sound #{1} for {2} here ({3} loaded) - different sound files than the other player?", kind == Spawn ? "spawn" : "death", clipIndex, modelOrder[mi], list.Count));
                 return;
             }
 
             var clip = list[clipIndex];
-            Plugin.Log.LogInfo("Model sounds: playing " + (kind == 0 ? "spawn" : "death") + " sound " + clip.name + " (" + modelOrder[mi] + ") for " + player.playerUsername);
+            Plugin.Log.LogInfo("Model sounds: playing " + (kind == Spawn ? "spawn" : "death") + " sound " + clip.name + " (" + modelOrder[mi] + ") for " + player.playerUsername);
             float volume = Mathf.Max(0f, Plugin.spawnSoundVolume.Value);
             if (player.movementAudio != null)
             {
