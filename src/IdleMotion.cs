@@ -218,11 +218,10 @@ public class IdleMotion : MonoBehaviour
                 // Shares of the chain's total: the lift is weighted toward the
                 // base, the swing toward the tip.
                 float sumRest = count * (count + 1) * 0.5f;
-                float sumRestW = sumRest;
                 for (var bi = 0; bi < count; bi++)
                 {
                     float frac = (count - bi) / sumRest;
-                    float travel = (bi + 1) / sumRestW;
+                    float travel = (bi + 1) / sumRest;
                     // Each segment starts its wave a beat after the one
                     // before it, so the tail ripples instead of wagging
                     // as stiff joints in step.

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace ValdeVan;
 
-public class MRLINDVERNE : ModelReplacement.BodyReplacementBase
+public class MRLINDVERNE : BodyReplacementBase
 {
     protected override GameObject LoadAssetsAndReturnModel()
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace ValdeVan;
 
-public class MRNOELLE : ModelReplacement.BodyReplacementBase
+public class MRNOELLE : BodyReplacementBase
 {
     protected override GameObject LoadAssetsAndReturnModel()
     {

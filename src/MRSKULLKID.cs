@@ -8,7 +8,7 @@ namespace ValdeVan;
 /// <summary>
 /// Skull Kid body replacement. No eye names are passed, so AddLook sets headShare to 0.9.
 /// </summary>
-public class MRSKULLKID : ModelReplacement.BodyReplacementBase
+public class MRSKULLKID : BodyReplacementBase
 {
     protected override GameObject LoadAssetsAndReturnModel()
     {

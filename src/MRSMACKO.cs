@@ -8,7 +8,7 @@ namespace ValdeVan;
 /// <summary>
 /// Smacko body replacement. AddLook gets no eye names here, so headShare becomes 0.9.
 /// </summary>
-public class MRSMACKO : ModelReplacement.BodyReplacementBase
+public class MRSMACKO : BodyReplacementBase
 {
     protected override GameObject LoadAssetsAndReturnModel()
     {

@@ -8,7 +8,7 @@ namespace ValdeVan;
 /// <summary>
 /// Broken jiggle rigs are switched off before any other script is added to the model.
 /// </summary>
-public class MRTRIXIEMODEL : ModelReplacement.BodyReplacementBase
+public class MRTRIXIEMODEL : BodyReplacementBase
 {
     protected override GameObject LoadAssetsAndReturnModel()
     {

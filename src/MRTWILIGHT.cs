@@ -8,7 +8,7 @@ namespace ValdeVan;
 /// <summary>
 /// Twilight body replacement. No eye names are passed, so AddLook sets headShare to 0.9.
 /// </summary>
-public class MRTWILIGHT : ModelReplacement.BodyReplacementBase
+public class MRTWILIGHT : BodyReplacementBase
 {
     protected override GameObject LoadAssetsAndReturnModel()
     {

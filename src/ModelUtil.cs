@@ -77,7 +77,7 @@ internal static class ModelUtil
                 return child;
             }
 
-            Transform deep = ModelUtil.FindDeep(child, name);
+            Transform deep = FindDeep(child, name);
             if (deep != null)
             {
                 return deep;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
 using UnityEngine;
@@ -302,9 +303,7 @@ namespace ValdeVan
         private void Scan(PlayerControllerB me)
         {
             float range = Plugin.scannerRange.Value;
-            bool hit;
-            Vector3 normal;
-            Vector3 end = AimPoint(me, range, out hit, out normal);
+            Vector3 end = AimPoint(me, range, out bool hit, out Vector3 normal);
             // the dot sits a hair off the wall, so it isn't z-fighting the paint
             if (hit)
             {
@@ -347,9 +346,7 @@ namespace ValdeVan
         private static Vector3 PointTarget(PlayerControllerB p)
         {
             Transform cam = p.gameplayCamera.transform;
-            bool hit;
-            Vector3 normal;
-            Vector3 end = AimPoint(p, Plugin.scannerRange.Value, out hit, out normal);
+            Vector3 end = AimPoint(p, Plugin.scannerRange.Value, out _, out _);
             // The dot product measures distance along the view: a wall 0.4 ahead gives a target
             // 1.5 ahead instead.
             return Vector3.Dot(end - cam.position, cam.forward) < 1.5f
@@ -543,15 +540,14 @@ namespace ValdeVan
             // the aim runs from the shoulder to the target; too close, and the camera's forward stands in:
             Vector3 aimDir = target - shoulder;
             if (aimDir.sqrMagnitude <= 1e-4f) { aimDir = p.gameplayCamera.transform.forward; } else { aimDir = (target - shoulder).normalized; }
-            Vector3 dir = aimDir;
             // the arm's aim is DROPPED on purpose, so the scanner is held low out front:
             float drop = Plugin.scannerArmDrop.Value;
             // The drop turns the aim about the horizontal axis across it: a drop of 20 tilts a
             // level aim 20 degrees downward.
-            Vector3 leveled = Quaternion.AngleAxis(drop, Vector3.Cross(Vector3.up, dir).normalized) * dir;
+            Vector3 leveled = Quaternion.AngleAxis(drop, Vector3.Cross(Vector3.up, aimDir).normalized) * aimDir;
             Transform hand = arms.rHand;
             // point the main arm first, so the hand is read in THIS frame's pose:
-            Vector3 heldDir = dir;
+            Vector3 heldDir = aimDir;
             if (arms.rUpper != null && arms.rLower != null && hand != null)
             {
                 // The upper arm goes first because turning it moves the forearm and hand, so their
@@ -594,8 +590,7 @@ namespace ValdeVan
             if (st.world != null)
             {
                 // the scanner follows the model's size too
-                float armScale = arms.scale;
-                st.world.transform.localScale = Vector3.one * Plugin.scannerScale.Value * armScale;
+                st.world.transform.localScale = Vector3.one * Plugin.scannerScale.Value * scale;
                 st.world.transform.SetPositionAndRotation(mainPos, holdRot);
             }
             // first person: the local player's own view, with the first-person copy switched on
@@ -635,13 +630,11 @@ namespace ValdeVan
                         }
                     }
                     chest.localPosition = Plugin.scannerFirstPersonOffset;
-                    {
-                        // The aim is worked out in camera space, from the copy's own position to
-                        // the target.
-                        Vector3 aim = cam.InverseTransformPoint(target) - chest.localPosition;
-                        chest.localRotation = Quaternion.LookRotation(aim, Vector3.up) * Quaternion.Euler(-Plugin.scannerFpTilt.Value, 0f, 0f);
-                        chest.localScale = Vector3.one * Plugin.scannerFpSize.Value;
-                    }
+                    // The aim is worked out in camera space, from the copy's own position to
+                    // the target.
+                    Vector3 aim = cam.InverseTransformPoint(target) - chest.localPosition;
+                    chest.localRotation = Quaternion.LookRotation(aim, Vector3.up) * Quaternion.Euler(-Plugin.scannerFpTilt.Value, 0f, 0f);
+                    chest.localScale = Vector3.one * Plugin.scannerFpSize.Value;
                 }
             }
         }
@@ -724,7 +717,7 @@ namespace ValdeVan
         /// Kept out of line so that, without ModelReplacement loaded, the failure to resolve its
         /// types surfaces when this method is called, inside FirstPerson's try.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static int ApiViewState(PlayerControllerB p)
         {
             ModelReplacement.ViewStateManager vsm = p.GetComponent<ModelReplacement.ViewStateManager>();
@@ -806,7 +799,7 @@ namespace ValdeVan
 
         // The replacement model's humanoid animator, or null when there is none. Kept out of line,
         // as ApiViewState is, so a missing ModelReplacement fails at its call, inside the try there.
-        [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        [MethodImpl(MethodImplOptions.NoInlining)]
         private static Animator ModelAnimator(PlayerControllerB p)
         {
             ModelReplacement.BodyReplacementBase body = p.GetComponent<ModelReplacement.BodyReplacementBase>();

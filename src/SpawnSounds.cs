@@ -222,21 +222,17 @@ namespace ValdeVan
             // resolves.
             using var req = UnityWebRequestMultimedia.GetAudioClip(new System.Uri(Path.GetFullPath(path)).AbsoluteUri, type);
             ((DownloadHandlerAudioClip)req.downloadHandler).streamAudio = false;
+            // Loaded synchronously: the method returns only with a finished clip or null.
+            var op = req.SendWebRequest();
+            while (!op.isDone) { } 
+            if (req.result != UnityWebRequest.Result.Success)
             {
-                // Loaded synchronously: the method returns only with a finished clip or null.
-                var op = req.SendWebRequest();
-                while (!op.isDone) { } 
-                {
-                    if (req.result != UnityWebRequest.Result.Success)
-                    {
-                        Plugin.Log.LogWarning("Model sounds: couldn't load " + path + ": " + req.error);
-                        return null;
-                    }
-                    var clip = DownloadHandlerAudioClip.GetContent(req);
-                    if (clip == null || clip.length <= 0f) { Plugin.Log.LogWarning("Model sounds: " + path + " is empty or an unsupported format"); return null; }
-                    return clip;
-                }
+                Plugin.Log.LogWarning("Model sounds: couldn't load " + path + ": " + req.error);
+                return null;
             }
+            var clip = DownloadHandlerAudioClip.GetContent(req);
+            if (clip == null || clip.length <= 0f) { Plugin.Log.LogWarning("Model sounds: " + path + " is empty or an unsupported format"); return null; }
+            return clip;
         }
 
         /// <summary>

@@ -36,7 +36,7 @@ public class VoiceMouth : MonoBehaviour
 
     private void Start()
     {
-        if (!ModelUtil.FindShape(gameObject, openShapes, out this.openRenderer, out this.openShape))
+        if (!ModelUtil.FindShape(gameObject, openShapes, out openRenderer, out openShape))
         {
             Plugin.Log.LogWarning("VoiceMouth: no mouth blendshape (" + string.Join(", ", openShapes ?? new string[0]) + ") on " + name);
             // Disabled when there's no open shape, so Update can use openRenderer without a check.
@@ -44,7 +44,7 @@ public class VoiceMouth : MonoBehaviour
             return;
         }
 
-        ModelUtil.FindShape(gameObject, roundShapes, out this.roundRenderer, out this.roundShape);
+        ModelUtil.FindShape(gameObject, roundShapes, out roundRenderer, out roundShape);
     }
 
     private void Update()
@@ -83,11 +83,11 @@ public class VoiceMouth : MonoBehaviour
     {
         // The voice module loses track of players (bad networks, late spawns), so rebuilding its player list each frame effectively retries finding the right one.
         StartOfRound.Instance.RefreshPlayerVoicePlaybackObjects();
-        this.voice = player.voicePlayerState;
+        voice = player.voicePlayerState;
         // Local player fallback: look the voice state up by the module's local name.
-        if (this.voice == null && (UnityEngine.Object)player == (UnityEngine.Object)StartOfRound.Instance.localPlayerController)
+        if (voice == null && player == StartOfRound.Instance.localPlayerController)
         {
-            this.voice = StartOfRound.Instance.voiceChatModule.FindPlayer(StartOfRound.Instance.voiceChatModule.LocalPlayerName);
+            voice = StartOfRound.Instance.voiceChatModule.FindPlayer(StartOfRound.Instance.voiceChatModule.LocalPlayerName);
         }
     }
 }
