@@ -35,7 +35,7 @@ public class BoneBlink : MonoBehaviour
 
     private bool doubleBlink;
 
-    private Transform B(string n)
+    private Transform FindBone(string n)
     {
         return ModelUtil.FindDeep(transform, n);
     }
@@ -80,8 +80,8 @@ public class BoneBlink : MonoBehaviour
             // found, not by number.
             for (int i = 1; i <= 5; i++)
             {
-                Transform u = B(string.Format("Eye_up_1{0}_{1}", i, side));
-                Transform l = B(string.Format("Eye_up_0{0}_{1}", i, side));
+                Transform u = FindBone(string.Format("Eye_up_1{0}_{1}", i, side));
+                Transform l = FindBone(string.Format("Eye_up_0{0}_{1}", i, side));
                 if (u != null)
                 {
                     upper.Add(u);
@@ -95,7 +95,7 @@ public class BoneBlink : MonoBehaviour
 
             for (int i = 1; i <= 4; i++)
             {
-                Transform b = B(string.Format("Eye_bottom_0{0}_{1}", i, side));
+                Transform b = FindBone(string.Format("Eye_bottom_0{0}_{1}", i, side));
                 if (b != null)
                 {
                     bottom.Add(b);

@@ -201,14 +201,14 @@ public class EyeLook : MonoBehaviour
         }
 
         // With no target the head eases back to straight. Wander moves only the eyes.
-        var headTarget = target != null
+        var headYawTarget = target != null
             ? Mathf.Clamp(yaw * headShare, -headMaxYaw, headMaxYaw) : 0f;
         var headPitchTarget = target != null
             ? Mathf.Clamp(pitch * headShare, -headMaxPitch, headMaxPitch) : 0f;
         // Frame-rate independent easing. For headSpeed 5 at 60 fps the blend is 1 − e^(−5/60) ≈
         // 0.08 per frame.
         var headBlend = 1f - Mathf.Exp(-headSpeed * Time.deltaTime);
-        headYaw = Mathf.Lerp(headYaw, headTarget, headBlend);
+        headYaw = Mathf.Lerp(headYaw, headYawTarget, headBlend);
         headPitch = Mathf.Lerp(headPitch, headPitchTarget, headBlend);
         // The eyes cover what the head's current eased turn leaves. For yaw 20° and headShare 0.75
         // the head heads for 15°, and once it settles the eyes hold 5°.

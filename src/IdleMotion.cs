@@ -137,7 +137,7 @@ public class IdleMotion : MonoBehaviour
         bool was = enemyNear;
         enemyNear = false;
         string what = null;
-        float howF = 0f, howH = 0f;   // for the log: horizontal distance and signed height
+        float howFar = 0f, howHigh = 0f;   // for the log: horizontal distance and signed height
         if (Plugin.tailAlert.Value && player != null && !player.isPlayerDead
             && RoundManager.Instance != null)
         {
@@ -160,8 +160,8 @@ public class IdleMotion : MonoBehaviour
                 {
                     enemyNear = true;
                     what = e.enemyType != null ? e.enemyType.enemyName : e.name;
-                    howF = d.magnitude;
-                    howH = h;
+                    howFar = d.magnitude;
+                    howHigh = h;
                     // The first enemy in range ends the search, so the logged enemy is not
                     // necessarily the nearest.
                     break;
@@ -171,7 +171,7 @@ public class IdleMotion : MonoBehaviour
         // Logged only when the state changes, and only for the local player.
         if (enemyNear != was && player == StartOfRound.Instance?.localPlayerController)
             Plugin.Log.LogInfo(enemyNear
-                ? $"Tail alert ON: {what} {howF:0.0} m away, {howH:+0.0;-0.0} m height (range {Plugin.alertDistance.Value * bodyHeight:0.0} m, band {Plugin.alertHeight.Value * bodyHeight:0.0} m, body {bodyHeight:0.00} m)"
+                ? $"Tail alert ON: {what} {howFar:0.0} m away, {howHigh:+0.0;-0.0} m height (range {Plugin.alertDistance.Value * bodyHeight:0.0} m, band {Plugin.alertHeight.Value * bodyHeight:0.0} m, body {bodyHeight:0.00} m)"
                 : "Tail alert off");
     }
 

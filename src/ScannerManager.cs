@@ -131,16 +131,16 @@ namespace ValdeVan
                         }
                         // This counts 16-bit samples over all channels interleaved: 88200 data
                         // bytes give 44100 samples.
-                        int frames = dataLength / 2;
-                        var samples = new float[frames];
-                        for (int f = 0; f < frames; f++)
+                        int sampleCount = dataLength / 2;
+                        var samples = new float[sampleCount];
+                        for (int i = 0; i < sampleCount; i++)
                         {
                             // Dividing by 32768 maps -32768..32767 into -1 up to just under 1.
-                            samples[f] = BitConverter.ToInt16(wav, dataOffset + f * 2) / 32768f;
+                            samples[i] = BitConverter.ToInt16(wav, dataOffset + i * 2) / 32768f;
                         }
-                        // AudioClip.Create wants the length per channel, hence frames / channels:
+                        // AudioClip.Create wants the length per channel, hence sampleCount / channels:
                         // 44100 stereo samples make a 22050-sample clip.
-                        AudioClip clip = AudioClip.Create("BarcodeScanner beep", frames / channels, channels, sampleRate, false);
+                        AudioClip clip = AudioClip.Create("BarcodeScanner beep", sampleCount / channels, channels, sampleRate, false);
                         clip.SetData(samples, 0);
                         return clip;
                     }
@@ -438,7 +438,7 @@ namespace ValdeVan
                     // The light is parented to the dot so it is destroyed along with the dot.
                     lightOb.transform.SetParent(dot.transform, false);
                     // The light sits 0.08 off the surface, toward the scanning player's camera.
-                    lightOb.transform.position = end + cameraTowards(p, end) * 0.08f;
+                    lightOb.transform.position = end + CameraTowards(p, end) * 0.08f;
                     try
                     {
                         UnityEngine.Rendering.HighDefinition.HDAdditionalLightData hd = lightOb.AddHDLight(UnityEngine.Rendering.HighDefinition.HDLightTypeAndShape.Point);
@@ -459,7 +459,7 @@ namespace ValdeVan
             }
         }
 
-        private static Vector3 cameraTowards(PlayerControllerB p, Vector3 point)
+        private static Vector3 CameraTowards(PlayerControllerB p, Vector3 point)
         {
             Vector3 d = p.gameplayCamera.transform.position - point;
             // A point on the camera has no direction to it, so up stands in.
@@ -615,12 +615,12 @@ namespace ValdeVan
                     // The first-person copy hangs off the camera, on the arms' layer, at the
                     // configured offset, turned toward the aim point and tilted.
                     Transform cam = p.gameplayCamera.transform;
-                    Transform chest = st.firstPerson.transform;
+                    Transform fpScanner = st.firstPerson.transform;
                     // The copy is parented and relayered only once. SetParent with false keeps its
                     // local values, and those are set just below every frame.
-                    if (chest.parent != cam)
+                    if (fpScanner.parent != cam)
                     {
-                        chest.SetParent(cam, false);
+                        fpScanner.SetParent(cam, false);
                         // The copy takes the layer of the player's first-person arms, so it shows
                         // and hides with them.
                         int layer = p.thisPlayerModelArms != null ? p.thisPlayerModelArms.gameObject.layer : cam.gameObject.layer;
@@ -629,12 +629,12 @@ namespace ValdeVan
                             t.gameObject.layer = layer;
                         }
                     }
-                    chest.localPosition = Plugin.scannerFirstPersonOffset;
+                    fpScanner.localPosition = Plugin.scannerFirstPersonOffset;
                     // The aim is worked out in camera space, from the copy's own position to
                     // the target.
-                    Vector3 aim = cam.InverseTransformPoint(target) - chest.localPosition;
-                    chest.localRotation = Quaternion.LookRotation(aim, Vector3.up) * Quaternion.Euler(-Plugin.scannerFpTilt.Value, 0f, 0f);
-                    chest.localScale = Vector3.one * Plugin.scannerFpSize.Value;
+                    Vector3 aim = cam.InverseTransformPoint(target) - fpScanner.localPosition;
+                    fpScanner.localRotation = Quaternion.LookRotation(aim, Vector3.up) * Quaternion.Euler(-Plugin.scannerFpTilt.Value, 0f, 0f);
+                    fpScanner.localScale = Vector3.one * Plugin.scannerFpSize.Value;
                 }
             }
         }

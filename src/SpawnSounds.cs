@@ -300,12 +300,12 @@ namespace ValdeVan
             if (bytes <= 0 || (format != 1 && !(format == 3 && bits == 32))) return null;
             // Counts interleaved samples, not frames: 1000 bytes of 16-bit data is 500 samples,
             // trimmed to a multiple of channels so no frame is split.
-            int frames = dataLen / bytes;
-            frames -= frames % channels;
-            if (frames <= 0) return null;
-            var s = new float[frames];
+            int sampleCount = dataLen / bytes;
+            sampleCount -= sampleCount % channels;
+            if (sampleCount <= 0) return null;
+            var s = new float[sampleCount];
             int f = dataAt;
-            for (int i = 0; i < frames; i++)
+            for (int i = 0; i < sampleCount; i++)
             {
                 // 8-bit is unsigned around 128, the others signed; dividing by 2^(bits-1) maps
                 // full scale to -1..1. For 24-bit, the sbyte cast on the top byte carries the
@@ -319,7 +319,7 @@ namespace ValdeVan
                 f += bytes;
             }
             // Create wants frames per channel: 1000 stereo samples make a 500-frame clip.
-            var clip = AudioClip.Create(name, frames / channels, channels, rate, false);
+            var clip = AudioClip.Create(name, sampleCount / channels, channels, rate, false);
             clip.SetData(s, 0);
             return clip;
         }
