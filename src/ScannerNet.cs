@@ -34,8 +34,8 @@ namespace ValdeVan
         }
 
         /// <summary>
-        /// The sender passed is the host's own id, which the relay skips anyway, so a host send reaches
-        /// every client.
+        /// The sender passed is the host's own id, which the relay skips anyway, so a host send
+        /// reaches every client.
         /// </summary>
         public static void SendEquip(PlayerControllerB p, bool on)
             => Send(msgEquip, (int)p.playerClientId, on, Vector3.zero, false, exceptSender: NetworkManager.ServerClientId);

@@ -28,8 +28,8 @@ public static class SoundNet
     }
 
     /// <summary>
-    /// The sender passed is the host's own id, which the relay skips anyway, so a host send reaches
-    /// every client.
+    /// The sender passed is the host's own id, which the relay skips anyway, so a host send
+    /// reaches every client.
     /// </summary>
     public static void Send(byte kind, PlayerControllerB p, int modelIndex, int clipIndex)
         => Send(kind, (int)p.playerClientId, modelIndex, clipIndex, exceptSender: NetworkManager.ServerClientId);
